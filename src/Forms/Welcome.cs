@@ -97,8 +97,6 @@ namespace IxroNor.Forms {
             ELDANORSettings.MonthlyNEWSTATGOBACK = (int)LookBack[2].Value;
             ELDANORSettings.QuarterlyNEWSTATGOBACK = (int)LookBack[3].Value;
             ELDANORSettings.YearlyNEWSTATGOBACK = (int)LookBack[4].Value;
-            int[] saved = { ELDANORSettings.DailyNEWSTATGOBACK, ELDANORSettings.WeeklyNEWSTATGOBACK, ELDANORSettings.MonthlyNEWSTATGOBACK, ELDANORSettings.QuarterlyNEWSTATGOBACK, ELDANORSettings.YearlyNEWSTATGOBACK };
-            for (int i = 0; i < LookBack.Length; i++) LookBack[i].Value = Math.Abs(saved[i]);
             Result.Text = "Look-back saved.";
         }
 
