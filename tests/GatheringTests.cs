@@ -5,6 +5,7 @@ using Xunit;
 using static IxroNor.Tests.StandIns;
 
 namespace IxroNor.Tests {
+    [Collection("stand-ins")]
     public class GatheringTests {
         private const string Appointments = "00000000-0000-0000-0000-000000000001";
         private static readonly DateTime Today = DateTime.Today;

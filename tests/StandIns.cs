@@ -12,23 +12,33 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IxroNor.Tests {
+    [CollectionDefinition("stand-ins")]
+    public class StandInsCollection : ICollectionFixture<UmsStandIn> { }
+
     /// <summary>
     /// Runs the UMS stand-in on the port that App.config names, over a state file that each test
     /// sets up; the Dentrix stand-in is brought up by stubs/dentrix/setup.sh before the run.
     /// </summary>
-    public static class StandIns {
-        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        public static readonly string StatePath = Path.Combine(Path.GetTempPath(), "ums-test-state.json");
-        public static readonly string BinFolder = Path.GetDirectoryName(typeof(ELDANORSettings).Assembly.Location);
+    public class UmsStandIn : IDisposable {
+        private readonly Process ums;
 
-        static StandIns() {
-            Reset();
-            Process ums = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "ums", "ums.py") + "\" 8765 \"" + StatePath + "\"") { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => ums.Kill();
+        public UmsStandIn() {
+            StandIns.Reset();
+            ums = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(StandIns.Root, "stubs", "ums", "ums.py") + "\" 8765 \"" + StandIns.StatePath + "\"") { UseShellExecute = false });
             for (int i = 0; i < 50; i++) {
                 try { new TcpClient("127.0.0.1", 8765).Close(); break; } catch (SocketException) { Thread.Sleep(100); }
             }
         }
+
+        public void Dispose() {
+            ums.Kill();
+        }
+    }
+
+    public static class StandIns {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        public static readonly string StatePath = Path.Combine(Path.GetTempPath(), "ums-test-state.json");
+        public static readonly string BinFolder = Path.GetDirectoryName(typeof(ELDANORSettings).Assembly.Location);
 
         /// <summary>
         /// The sample state, keeping the access tokens already handed out (the program caches its

@@ -6,6 +6,7 @@ using Xunit;
 using static IxroNor.Tests.StandIns;
 
 namespace IxroNor.Tests {
+    [Collection("stand-ins")]
     public class WelcomeTests {
         [Fact]
         public void WindowShowsTheAccountSavesTheLookBackAndCreatesAStatThatTheNextPassGathers() {
