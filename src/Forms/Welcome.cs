@@ -50,7 +50,7 @@ namespace IxroNor.Forms {
             int[] lookBackValues = { ELDANORSettings.DailyNEWSTATGOBACK, ELDANORSettings.WeeklyNEWSTATGOBACK, ELDANORSettings.MonthlyNEWSTATGOBACK, ELDANORSettings.QuarterlyNEWSTATGOBACK, ELDANORSettings.YearlyNEWSTATGOBACK };
             for (int i = 0; i < LookBack.Length; i++) {
                 TypeTimePeriod period = TypeTimePeriod.GetObjectOrNull(LookBackPeriods[i]);
-                LookBack[i] = new NumericUpDown { Maximum = 365, Value = Math.Abs(lookBackValues[i]) };
+                LookBack[i] = new NumericUpDown { Maximum = Int32.MaxValue, Value = Math.Abs(lookBackValues[i]) };
                 AddRow(period.TypeName + " look-back (" + period.MultiUnitName + ")", LookBack[i]);
             }
             SaveLookBack.Click += (s, e) => SaveLookBackSettings();

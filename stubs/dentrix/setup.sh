@@ -3,6 +3,7 @@
 # libDentrix.API.so and writes the Mono registry values that ReadDtxRegistryValue reads.
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
+pg_lsclusters -h | grep -q "^15 main" || pg_createcluster 15 main >/dev/null
 pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
 su postgres -c "psql -q -v ON_ERROR_STOP=1 -f -" < "$here/dentrix.sql" >/dev/null
 gcc -shared -fPIC -o "$here/libDentrix.API.so" "$here/DentrixAPI.c"
