@@ -44,13 +44,12 @@ namespace IxroNor.Tests {
         /// The sample state, keeping the access tokens already handed out (the program caches its
         /// token per process); the local file is removed.
         /// </summary>
-        public static JObject Reset(Action<JObject> edit = null) {
+        public static void Reset(Action<JObject> edit = null) {
             JObject state = JObject.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "ums", "sample.json")));
             if (File.Exists(StatePath)) state["tokens"] = State()["tokens"];
             if (edit != null) edit(state);
             File.WriteAllText(StatePath, state.ToString());
             File.Delete(ELDANORSettings.ELDANORFileName);
-            return state;
         }
 
         public static JObject State() {
@@ -79,7 +78,6 @@ namespace IxroNor.Tests {
             string err = program.StandardError.ReadToEnd() + program.StandardOutput.ReadToEnd();
             Assert.True(program.WaitForExit(120000), err);
             Assert.True(program.ExitCode == 0, err);
-            Assert.Equal(0, program.ExitCode);
         }
     }
 }

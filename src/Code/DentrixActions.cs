@@ -22,14 +22,13 @@ namespace IxroNor.Code {
         private static readonly string Hygienists = " AND provid IN (SELECT provid FROM admin.v_provider WHERE hygienist = 1)";
         private static readonly string Doctors = " AND provid IN (SELECT provid FROM admin.v_provider WHERE hygienist = 0)";
 
-        private static string Procedures(string status, string extra) {
-            return "SELECT COALESCE(SUM(amount), 0) FROM admin.v_proclog WHERE status = '" + status + "' AND proc_date >= ? AND proc_date < ?" + extra + "{0}";
-        }
-        private static string Adjustments(string extra) {
-            return "SELECT COALESCE(SUM(amount), 0) FROM admin.v_adjustment WHERE adj_date >= ? AND adj_date < ?" + extra + "{0}";
-        }
-        private static string Payments(string extra) {
-            return "SELECT COALESCE(SUM(amount), 0) FROM admin.v_payment WHERE pay_date >= ? AND pay_date < ?" + extra + "{0}";
+        private static readonly string Completed = " AND status = 'C'";
+
+        /// <summary>
+        /// The sum of the view's amounts over the period, narrowed by extra and then by {0}.
+        /// </summary>
+        private static string Sum(string view, string dateColumn, string extra) {
+            return "SELECT COALESCE(SUM(amount), 0) FROM admin." + view + " WHERE " + dateColumn + " >= ? AND " + dateColumn + " < ?" + extra + "{0}";
         }
 
         /// <summary>
@@ -40,17 +39,17 @@ namespace IxroNor.Code {
             { "APPOINTMENTS", new[] { "SELECT COUNT(*) FROM admin.v_appt WHERE broken = 0 AND appt_date >= ? AND appt_date < ?{0}" } },
             { "OFFICEVISITS", new[] { "SELECT COUNT(*) FROM (SELECT DISTINCT patid, proc_date FROM admin.v_proclog WHERE status = 'C' AND proc_date >= ? AND proc_date < ?{0}) v" } },
             { "NEWPATIENTS", new[] { "SELECT COUNT(*) FROM admin.v_patient WHERE first_visit >= ? AND first_visit < ?{0}" } },
-            { "VALUEPRESENTED", new[] { Procedures("TP", "") } },
+            { "VALUEPRESENTED", new[] { Sum("v_proclog", "proc_date", " AND status = 'TP'") } },
             { "VALUEPRESENTEDAVERAGE", new[] { "SELECT COALESCE(SUM(amount) / NULLIF(COUNT(DISTINCT patid), 0), 0) FROM admin.v_proclog WHERE status = 'TP' AND proc_date >= ? AND proc_date < ?{0}" } },
-            { "GROSSPROD", new[] { Procedures("C", "") } },
-            { "GROSSHYGIENEPROD", new[] { Procedures("C", Hygienists) } },
-            { "GROSSDOCTORPROD", new[] { Procedures("C", Doctors) } },
-            { "ADJUSTEDPROD", new[] { Procedures("C", ""), Adjustments("") } },
-            { "ADJUSTEDHYGIENEPROD", new[] { Procedures("C", Hygienists), Adjustments(Hygienists) } },
-            { "ADJUSTEDDOCTORPROD", new[] { Procedures("C", Doctors), Adjustments(Doctors) } },
-            { "COLLECTIONS", new[] { Payments("") } },
-            { "COLLECTIONSINSURANCE", new[] { Payments(" AND insurance = 1") } },
-            { "COLLECTIONSREGULAR", new[] { Payments(" AND insurance = 0") } },
+            { "GROSSPROD", new[] { Sum("v_proclog", "proc_date", Completed) } },
+            { "GROSSHYGIENEPROD", new[] { Sum("v_proclog", "proc_date", Completed + Hygienists) } },
+            { "GROSSDOCTORPROD", new[] { Sum("v_proclog", "proc_date", Completed + Doctors) } },
+            { "ADJUSTEDPROD", new[] { Sum("v_proclog", "proc_date", Completed), Sum("v_adjustment", "adj_date", "") } },
+            { "ADJUSTEDHYGIENEPROD", new[] { Sum("v_proclog", "proc_date", Completed + Hygienists), Sum("v_adjustment", "adj_date", Hygienists) } },
+            { "ADJUSTEDDOCTORPROD", new[] { Sum("v_proclog", "proc_date", Completed + Doctors), Sum("v_adjustment", "adj_date", Doctors) } },
+            { "COLLECTIONS", new[] { Sum("v_payment", "pay_date", "") } },
+            { "COLLECTIONSINSURANCE", new[] { Sum("v_payment", "pay_date", " AND insurance = 1") } },
+            { "COLLECTIONSREGULAR", new[] { Sum("v_payment", "pay_date", " AND insurance = 0") } },
         };
 
         /// <summary>

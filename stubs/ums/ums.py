@@ -56,8 +56,8 @@ class Handler(BaseHTTPRequestHandler):
                         dates = [v["DateApplies"] for v in state["values"]
                                  if v["StatID"] == stat["StatDefinitionID"] and v["IsQuota"] == quota]
                         usage["LastDateAppliesEntered"] = max(dates) if dates else None
-                if any(stat.get(k) and stat[k]["APIShortCode"] == api for k in ("ValueAPIData", "QuotaAPIData")):
-                    stats.append(stat)
+                        if stat not in stats:
+                            stats.append(stat)
             return self.reply(200, stats)
         self.reply(404)
 
