@@ -366,9 +366,10 @@ namespace IxroNor {
                     ourkey = curuser.OpenSubKey(section);
                     if (ourkey == null)
                     {
-                        // When the section is missing it is created, then reopened read-only.
-                        // Creating a key under HKLM needs write rights.
-                        ourkey = curuser.CreateSubKey(section);
+                        // When the section is missing it is created from the root, as the parent
+                        // was opened read-only, then reopened read-only. Creating a key under HKLM
+                        // needs write rights.
+                        ourkey = Registry.CurrentUser.CreateSubKey(DTXREGISTRY32 + @"\" + section);
                         if (ourkey != null)
                         {
                             ourkey.Flush();
@@ -389,7 +390,7 @@ namespace IxroNor {
                         ourkey = curuser.OpenSubKey(section);
                         if (ourkey == null)
                         {
-                            ourkey = curuser.CreateSubKey(section);
+                            ourkey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY64 + @"\" + section);
                             if (ourkey != null)
                             {
                                 ourkey.Flush();
@@ -409,7 +410,7 @@ namespace IxroNor {
                         ourkey = curuser.OpenSubKey(section);
                         if (ourkey == null)
                         {
-                            ourkey = curuser.CreateSubKey(section);
+                            ourkey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY32 + @"\" + section);
                             if (ourkey != null)
                             {
                                 ourkey.Flush();

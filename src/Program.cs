@@ -42,6 +42,9 @@ namespace IxroNor {
                 // Loads the assembly from the Dentrix folder by its simple name. The path is
                 // joined by concatenation, so ExePath must end with a separator.
                 return Assembly.LoadFrom(ELDANORSettings.DENTRIX_DIRECTORY + assemblyName[0] + ".dll");
+            } catch (System.IO.FileNotFoundException) {
+                // No such DLL in the Dentrix folder: null lets the runtime go on with its own lookup.
+                return null;
             } catch (Exception exe) {
                 throw new ApplicationException("Failed resolving assembly", exe);
             }

@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Reflection;
 using IxroNor.Code;
+using Microsoft.Win32;
 using Xunit;
 
 namespace IxroNor.Tests {
@@ -29,6 +31,16 @@ namespace IxroNor.Tests {
             Assert.Equal(-3, ELDANORSettings.YearlyNEWSTATGOBACK);
             Assert.Equal(new DateTime(2025, 6, 13), DentrixActions.LookBackStart(TypeTimePeriod.Quarterly, new DateTime(2026, 12, 13)));
             Assert.Equal(new DateTime(2023, 12, 13), DentrixActions.LookBackStart(TypeTimePeriod.Yearly, new DateTime(2026, 12, 13)));
+        }
+
+        [Fact]
+        public void MissingRegistrySectionAndMissingAssemblyFallBackInsteadOfThrowing() {
+            string section = "Missing" + Guid.NewGuid().ToString("N");
+            Assert.Equal("none", ELDANORSettings.ReadDtxRegistryValue(section, "ExePath", "none"));
+            Registry.CurrentUser.DeleteSubKey(ELDANORSettings.DTXREGISTRY32 + @"\" + section);
+
+            MethodInfo resolve = typeof(ELDANORSettings).Assembly.GetType("IxroNor.Program").GetMethod("CurrentDomain_AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Null(resolve.Invoke(null, new object[] { null, new ResolveEventArgs("NoSuchAssembly, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null") }));
         }
 
         [Fact]
