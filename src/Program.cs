@@ -36,7 +36,7 @@ namespace IxroNor {
             try {
                 // Satellite .resources lookups return null so Windows Forms falls back to its
                 // neutral resources instead of looking in the Dentrix folder.
-                if (args.Name.Substring(0, args.Name.IndexOf(",")).EndsWith(".resources")) return null; //this fixes the windows forms looking for .resources in the wrong place issue
+                if (args.Name.Split(',')[0].EndsWith(".resources")) return null; //this fixes the windows forms looking for .resources in the wrong place issue
 
                 string[] assemblyName = args.Name.Split(',');
                 // Loads the assembly from the Dentrix folder by its simple name. The path is
