@@ -384,6 +384,8 @@ namespace IxroNor {
 
                 if (String.IsNullOrEmpty(result))
                 {
+                    if (curuser != null) curuser.Close();
+                    if (ourkey != null) ourkey.Close();
                     curuser = Registry.LocalMachine.OpenSubKey(DTXREGISTRY64);
                     if (curuser != null)
                     {
@@ -404,6 +406,8 @@ namespace IxroNor {
 
                 if (String.IsNullOrEmpty(result))
                 {
+                    if (curuser != null) curuser.Close();
+                    if (ourkey != null) ourkey.Close();
                     curuser = Registry.LocalMachine.OpenSubKey(DTXREGISTRY32);
                     if (curuser != null)
                     {
@@ -428,8 +432,7 @@ namespace IxroNor {
             }
             finally
             {
-                // Only the last key opened is closed here; keys from earlier branches are
-                // reassigned without being closed.
+                // Keys from earlier branches were closed before the next branch reopened them.
                 if (curuser != null) curuser.Close();
                 if (ourkey != null) ourkey.Close();
             }
