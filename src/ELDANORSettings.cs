@@ -173,16 +173,14 @@ namespace IxroNor {
                     request.AddParameter("refresh_token", refreshToken);
 
                     var oauthresponse = client.Execute<OauthReturnCodes>(request);
-                    string isLoginSuccessful = "";
                     if (oauthresponse.StatusCode.Equals(HttpStatusCode.OK))
                     {
-                        isLoginSuccessful = oauthresponse.Data.access_token;
-                        MyAccessToken = isLoginSuccessful;//put it into memory
+                        MyAccessToken = oauthresponse.Data.access_token;//put it into memory
                         // The expiry is stored 100 seconds early so a token is not used just as it
                         // lapses. For example, expires_in 3600 makes the token count as expired
                         // after 3500 seconds.
                         MyAccessUTCExpires = DateTime.UtcNow.AddSeconds(oauthresponse.Data.expires_in - 100);
-                        client.Authenticator = new OAuth2AuthorizationRequestHeaderAuthenticator(isLoginSuccessful, oauthresponse.Data.token_type);
+                        client.Authenticator = new OAuth2AuthorizationRequestHeaderAuthenticator(MyAccessToken, oauthresponse.Data.token_type);
                     }
                 }
             }
