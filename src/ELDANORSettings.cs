@@ -198,18 +198,18 @@ namespace IxroNor {
         /// </summary>
         public static string UMSAPIURL { 
             get {
-                if (ConfigurationManager.AppSettings["UMSSITE"] != null) return ConfigurationManager.AppSettings["UMSSITE"].ToString();
+                if (ConfigurationManager.AppSettings["UMSSITE"] != null) return ConfigurationManager.AppSettings["UMSSITE"];
                 else return String.Empty;
             }
             
         }
         public static string UMSREFRESHTOKEN { get {
-            if (ConfigurationManager.AppSettings["UMSAPIKEY"]!=null) return ConfigurationManager.AppSettings["UMSAPIKEY"].ToString();
+            if (ConfigurationManager.AppSettings["UMSAPIKEY"]!=null) return ConfigurationManager.AppSettings["UMSAPIKEY"];
                 else return String.Empty;
             }
         }
         public static string UMSINSTALLEDLOCATION { get {
-            if (ConfigurationManager.AppSettings["INSTALLEDLOCATION"]!=null) return ConfigurationManager.AppSettings["INSTALLEDLOCATION"].ToString();
+            if (ConfigurationManager.AppSettings["INSTALLEDLOCATION"]!=null) return ConfigurationManager.AppSettings["INSTALLEDLOCATION"];
             else return String.Empty;
             }
         }
@@ -223,7 +223,7 @@ namespace IxroNor {
             get
             {
                 int result;
-                if (ConfigurationManager.AppSettings["DailyNEWSTATGOBACK"]!=null && Int32.TryParse(ConfigurationManager.AppSettings["DailyNEWSTATGOBACK"].ToString(), out result)) return 0 - Math.Abs(result);
+                if (ConfigurationManager.AppSettings["DailyNEWSTATGOBACK"]!=null && Int32.TryParse(ConfigurationManager.AppSettings["DailyNEWSTATGOBACK"], out result)) return 0 - Math.Abs(result);
                 else return -7;
             }
             set
@@ -240,7 +240,7 @@ namespace IxroNor {
             get
             {
                 int result;
-                if (ConfigurationManager.AppSettings["WeeklyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["WeeklyNEWSTATGOBACK"].ToString(), out result)) return 0 - Math.Abs(result);
+                if (ConfigurationManager.AppSettings["WeeklyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["WeeklyNEWSTATGOBACK"], out result)) return 0 - Math.Abs(result);
                 else return -6;
             }
             set
@@ -257,7 +257,7 @@ namespace IxroNor {
             get
             {
                 int result;
-                if (ConfigurationManager.AppSettings["MonthlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["MonthlyNEWSTATGOBACK"].ToString(), out result)) return 0 - Math.Abs(result);
+                if (ConfigurationManager.AppSettings["MonthlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["MonthlyNEWSTATGOBACK"], out result)) return 0 - Math.Abs(result);
                 else return -6;
             }
             set
@@ -274,7 +274,7 @@ namespace IxroNor {
             get
             {
                 int result;
-                if (ConfigurationManager.AppSettings["QuarterlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["QuarterlyNEWSTATGOBACK"].ToString(), out result)) return 0 - Math.Abs(result);
+                if (ConfigurationManager.AppSettings["QuarterlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["QuarterlyNEWSTATGOBACK"], out result)) return 0 - Math.Abs(result);
                 else return -6;
             }
             set
@@ -291,7 +291,7 @@ namespace IxroNor {
             get
             {
                 int result;
-                if (ConfigurationManager.AppSettings["YearlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["YearlyNEWSTATGOBACK"].ToString(), out result)) return 0 - Math.Abs(result);
+                if (ConfigurationManager.AppSettings["YearlyNEWSTATGOBACK"] != null && Int32.TryParse(ConfigurationManager.AppSettings["YearlyNEWSTATGOBACK"], out result)) return 0 - Math.Abs(result);
                 else return -3;
             }
             set
