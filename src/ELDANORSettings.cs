@@ -352,75 +352,75 @@ namespace IxroNor {
         public static string ReadDtxRegistryValue(string section, string valuekey, string defaultval)
         {
             string result = defaultval;
-            RegistryKey curuser = null, ourkey = null;
+            RegistryKey dentrixKey = null, sectionKey = null;
 
             try
             {
                 //none of the settings are in the capitol hkey_local_machine so have to do this
 
-                curuser = Registry.CurrentUser.OpenSubKey(DTXREGISTRY32);
-                if (curuser != null)
+                dentrixKey = Registry.CurrentUser.OpenSubKey(DTXREGISTRY32);
+                if (dentrixKey != null)
                 {
-                    ourkey = curuser.OpenSubKey(section);
-                    if (ourkey == null)
+                    sectionKey = dentrixKey.OpenSubKey(section);
+                    if (sectionKey == null)
                     {
                         // When the section is missing it is created from the root, as the parent
                         // was opened read-only, then reopened read-only. Creating a key under HKLM
                         // needs write rights.
-                        ourkey = Registry.CurrentUser.CreateSubKey(DTXREGISTRY32 + @"\" + section);
-                        if (ourkey != null)
+                        sectionKey = Registry.CurrentUser.CreateSubKey(DTXREGISTRY32 + @"\" + section);
+                        if (sectionKey != null)
                         {
-                            ourkey.Flush();
-                            ourkey.Close();
+                            sectionKey.Flush();
+                            sectionKey.Close();
                         }
-                        ourkey = curuser.OpenSubKey(section);
+                        sectionKey = dentrixKey.OpenSubKey(section);
                     }
                     // GetValue returns defaultval when the value is absent. A null defaultval
                     // would make ToString throw here.
-                    if (ourkey != null) result = ourkey.GetValue(valuekey, defaultval).ToString();
+                    if (sectionKey != null) result = sectionKey.GetValue(valuekey, defaultval).ToString();
                 }
 
                 if (String.IsNullOrEmpty(result))
                 {
-                    if (curuser != null) curuser.Close();
-                    if (ourkey != null) ourkey.Close();
-                    curuser = Registry.LocalMachine.OpenSubKey(DTXREGISTRY64);
-                    if (curuser != null)
+                    if (dentrixKey != null) dentrixKey.Close();
+                    if (sectionKey != null) sectionKey.Close();
+                    dentrixKey = Registry.LocalMachine.OpenSubKey(DTXREGISTRY64);
+                    if (dentrixKey != null)
                     {
-                        ourkey = curuser.OpenSubKey(section);
-                        if (ourkey == null)
+                        sectionKey = dentrixKey.OpenSubKey(section);
+                        if (sectionKey == null)
                         {
-                            ourkey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY64 + @"\" + section);
-                            if (ourkey != null)
+                            sectionKey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY64 + @"\" + section);
+                            if (sectionKey != null)
                             {
-                                ourkey.Flush();
-                                ourkey.Close();
+                                sectionKey.Flush();
+                                sectionKey.Close();
                             }
-                            ourkey = curuser.OpenSubKey(section);
+                            sectionKey = dentrixKey.OpenSubKey(section);
                         }
-                        if (ourkey != null) result = ourkey.GetValue(valuekey, defaultval).ToString();
+                        if (sectionKey != null) result = sectionKey.GetValue(valuekey, defaultval).ToString();
                     }
                 }
 
                 if (String.IsNullOrEmpty(result))
                 {
-                    if (curuser != null) curuser.Close();
-                    if (ourkey != null) ourkey.Close();
-                    curuser = Registry.LocalMachine.OpenSubKey(DTXREGISTRY32);
-                    if (curuser != null)
+                    if (dentrixKey != null) dentrixKey.Close();
+                    if (sectionKey != null) sectionKey.Close();
+                    dentrixKey = Registry.LocalMachine.OpenSubKey(DTXREGISTRY32);
+                    if (dentrixKey != null)
                     {
-                        ourkey = curuser.OpenSubKey(section);
-                        if (ourkey == null)
+                        sectionKey = dentrixKey.OpenSubKey(section);
+                        if (sectionKey == null)
                         {
-                            ourkey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY32 + @"\" + section);
-                            if (ourkey != null)
+                            sectionKey = Registry.LocalMachine.CreateSubKey(DTXREGISTRY32 + @"\" + section);
+                            if (sectionKey != null)
                             {
-                                ourkey.Flush();
-                                ourkey.Close();
+                                sectionKey.Flush();
+                                sectionKey.Close();
                             }
-                            ourkey = curuser.OpenSubKey(section);
+                            sectionKey = dentrixKey.OpenSubKey(section);
                         }
-                        if (ourkey != null) result = ourkey.GetValue(valuekey, defaultval).ToString();
+                        if (sectionKey != null) result = sectionKey.GetValue(valuekey, defaultval).ToString();
                     }
                 }
             }
@@ -431,8 +431,8 @@ namespace IxroNor {
             finally
             {
                 // Keys from earlier branches were closed before the next branch reopened them.
-                if (curuser != null) curuser.Close();
-                if (ourkey != null) ourkey.Close();
+                if (dentrixKey != null) dentrixKey.Close();
+                if (sectionKey != null) sectionKey.Close();
             }
             return result;
         }
