@@ -32,12 +32,12 @@ namespace IxroNor {
             // The timer is stopped and rescheduled before gathering starts, so a slow or failing
             // run cannot trigger overlapping runs.
             timer.Stop();
-            Int32 rndtimeHours = new Random().Next(3);
+            Int32 rndTimeHours = new Random().Next(3);
             Int32 rndTimeMinutes = new Random().Next(59);
             // The next run is set for tomorrow between 00:00 and 02:58. For example, random values
             // 2 and 30 give 02:30 tomorrow. An exception from gathering below does not stop the
             // next run, because the timer is already restarted.
-            timer.Interval = DateTime.Today.AddDays(1).AddHours(rndtimeHours).AddMinutes(rndTimeMinutes).Subtract(DateTime.Now).TotalMilliseconds;
+            timer.Interval = DateTime.Today.AddDays(1).AddHours(rndTimeHours).AddMinutes(rndTimeMinutes).Subtract(DateTime.Now).TotalMilliseconds;
             timer.Start();
 
             DentrixActions.KickOffStatGathering();
