@@ -14,13 +14,13 @@ namespace IxroNor {
         public String Notes { get; set; }
 
         /// <summary>
-        /// A null tempObj throws, because every field is copied from it.
+        /// A null pluginHistory throws, because every field is copied from it.
         /// </summary>
-        public ELDANORStatHistory(PluginHistory tempObj) {
-            this.DateApplies = tempObj.DateApplies;
-            this.EnteredValue = tempObj.EnteredValue;
-            this.StatID = tempObj.StatID;
-            this.IsQuota = tempObj.IsQuota;
+        public ELDANORStatHistory(PluginHistory pluginHistory) {
+            this.DateApplies = pluginHistory.DateApplies;
+            this.EnteredValue = pluginHistory.EnteredValue;
+            this.StatID = pluginHistory.StatID;
+            this.IsQuota = pluginHistory.IsQuota;
             this.Notes = ELDANORSettings.DentrixShortCode;
         }
     }
